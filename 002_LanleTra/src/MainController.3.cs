@@ -68,17 +68,12 @@ namespace LanleTra
             if (live) { var menu=new ContextMenu(); MenuItem favorite=new MenuItem(); menu.Opened+=(s,e)=> favorite.Header=L.T(store.Value.Favorites.Contains(FavoriteKey(m))?"Favorilerden çıkar":"Favorilere ekle"); favorite.Click+=async (s,e)=>{ await ToggleFavorite(m); RenderCards(); }; menu.Items.Add(favorite); b.ContextMenu=menu; }
             return b;
         }
-        async Task ShowDetail(Media media)
-        {
-            await EnsureProfileSelected();
-            var hero = new FeaturedMovies(async (m,t)=> await api.Detail(m,t), m=>{ CloseDetail(); Play(m); }, m=>ShowDetail(m), m=> OpenContact(m.Trailer), true);
-            hero.Suspended=false; hero.Show(media);
-            Content(hero);
-        }
-        void Play(Media media)
+        void Play(Media media, Episode episode = null)
         {
             try
             {
+                // An episode plays as a series item of its own, under the series it belongs to.
+                if (episode != null) media = new Media { Id = episode.Id, Name = episode.Title, Kind = "series", Extension = episode.Extension, ParentId = media.Id, ParentName = media.Name };
                 StopPlayer();
                 if (featured!=null) featured.Suspend(true);
                 PauseEpg();
@@ -112,18 +107,6 @@ namespace LanleTra
             if (beforePlayer!=null) { try{ Keyboard.Focus(beforePlayer); } catch {} }
             beforePlayer=null;
         }
-        async Task Logout()
-        {
-            await StopSession(true);
-            if(!Ui.Confirm(window,L.T("Çıkmak istediğinize emin misiniz?"))){ShowHome();return;}
-            store.Value.Mac="";store.Value.Selected="";store.Value.Servers.Clear();store.Value.SelectedLogin=null;store.Save();ResetServerState();StopFeatured();selected=null;await ShowLogin(false);
-        }
-        async Task Refresh()
-        {
-            if(string.IsNullOrWhiteSpace(store.Value.Mac)||selected==null) {Ui.Error(window,"Cihaz hesabı bulunamadı.");return;}
-            using (var client=new Api(panelUrl)) {var servers=await client.Servers(store.Value.Mac,CancellationToken.None);store.Value.Servers=servers;store.Save();}
-            await EnsureProfileSelected();
-        }
         void Settings(string draftFormat=null,int? draftVolume=null,bool? draftFastLive=null)
         {
             headerLanguage.Visibility=Visibility.Collapsed; Navigate();
@@ -153,13 +136,7 @@ namespace LanleTra
         {
             featured=new FeaturedMovies((m,t)=> api.Detail(m,t), m=>Play(m), async m=>await ShowDetail(m), m=>OpenContact(m.Trailer), true); content.Children.Insert(1,featured);
             if (featured.BackdropLayer!=null) { var root=(Grid)window.FindName("Shell");Grid.SetRowSpan(featured.BackdropLayer,3);Panel.SetZIndex(featured.BackdropLayer,-1);root.Children.Add(featured.BackdropLayer); }
-            if(!connected)featured.Empty(L.T("Film vitrinini görmek için yayın hesabınızla giriş yapın."));else LoadFeatured(featured,stamp,navigation.Token);
-        }
-        async void LoadFeatured(FeaturedMovies hero,int stamp,CancellationToken token)
-        {
-            List<Media> items;
-            try{items=await api.Featured(store.Value.Mac,20,token);}catch{items=new List<Media>();}
-            hero.Show(token.IsCancellationRequested||stamp!=navigationStamp?null:items);
+            if(!connected)featured.Empty(L.T("Film vitrinini görmek için yayın hesabınızla giriş yapın."));else LoadFeaturedAsync(featured,stamp,navigation.Token);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace LanleTra
                         episodes.Children.Clear();
                         if (season.SelectedItem != null && detail.Seasons.ContainsKey(int.Parse(((Category)season.SelectedItem).Id)))
                         foreach (Episode item in detail.Seasons[int.Parse(((Category)season.SelectedItem).Id)])
-                            episodes.Children.Add(Ui.Episode(item.Number + ". " + item.Name, new Action(() => Play(media, item))));
+                            episodes.Children.Add(Ui.Button(item.Number + ". " + item.Title, () => Play(media, item)));
                     };
                     if (detail.Seasons.Count == 0) info.Text = L.T("Bu dizi için bölüm bulunamadı.");
                     else season.SelectedIndex = 0;
@@ -103,7 +103,7 @@ namespace LanleTra
                 if (!Current(refreshId)) return;
                 if (connected)
                 {
-                    Server match = servers.FirstOrDefault(ft);
+                    Server match = servers.FirstOrDefault(x => x.Key == selected.Key);
                     if (match != null) selected = match;
                 }
                 ResetCatalogs(); ShowHome();

@@ -64,14 +64,14 @@ namespace LanleTra
             try { window.Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanleTra.ico"))); } catch { }
             ((Button)w.FindName("HomeButton")).Click += (s, e) => ShowHome();
             ((Button)w.FindName("ServerButton")).Click += async (s, e) => { try { var five = await FiveKClient.RefreshAsync(store, false); if (five != null && five.LoggedIn) await ShowLogin(false); } catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { } catch (Exception x) { Ui.Error(window, x.Message); } };
-            ((Button)w.FindName("RefreshButton")).Click += async (s, e) => { try { var five = await FiveKClient.RefreshAsync(store, false); if (five != null && five.LoggedIn) await RefreshCatalog(); } catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { } catch (Exception x) { Ui.Error(window, L.T("Yenileme olmadı: ") + x.Message); } };
+            ((Button)w.FindName("RefreshButton")).Click += async (s, e) => { try { var five = await FiveKClient.RefreshAsync(store, false); if (five != null && five.LoggedIn) await RefreshAll(); } catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { } catch (Exception x) { Ui.Error(window, L.T("Yenileme olmadı: ") + x.Message); } };
             ((Button)w.FindName("SettingsButton")).Click += (s, e) => Settings();
-            ((Button)w.FindName("LogoutButton")).Click += async (s, e) => { try { await api.Logout(); } catch { } connected = false; store.Value.AutoConnect = false; store.Save(); ShowHome(); };
+            ((Button)w.FindName("LogoutButton")).Click += async (s, e) => await Logout();
             ((Button)w.FindName("BackButton")).Click += (s, e) => Back();
             clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             clock.Tick += (s, e) => { UpdateClock(); RefreshVisibleEpg(); };
             clock.Start();
-            w.Loaded += async (s, e) => await FiveKClient.Observe(api.AccessToken, m => window.Dispatcher.BeginInvoke(new Action(() => { L.ApplyEnglishOnly(ref m); SetStatus(m ?? (window.FindName("Status") is TextBlock x ? x.Text : null)); })), async u => await window.Dispatcher.BeginInvoke(new Func<Task>(async () => { UpdateClock(); await RefreshCatalog(); })));
+            w.Loaded += async (s, e) => { await ShowLogin(false); await FiveKClient.Observe(api.AccessToken, m => window.Dispatcher.BeginInvoke(new Action(() => { L.ApplyEnglishOnly(ref m); SetStatus(m ?? (window.FindName("Status") is TextBlock x ? x.Text : null)); })), async u => await window.Dispatcher.BeginInvoke(new Func<Task>(async () => { UpdateClock(); await RefreshAll(); }))); };
             w.Closing += (s, e) => { StopFeatured(); StopPlayer(); };
             w.Closed += (s, e) => { closed = true; navigation.Cancel(); catalogs.Dispose(); clock.Stop(); api.Dispose(); };
             w.PreviewKeyDown += (s, e) =>
@@ -172,8 +172,14 @@ namespace LanleTra
         void Back() { if (activePlayer != null) StopPlayer(); else { var dialog = window.OwnedWindows.Cast<Window>().LastOrDefault(x => x.IsVisible); if (dialog != null) dialog.Close(); else if (connected) ShowHome(); } }
         async Task<List<Server>> FetchServers(CancellationToken ct)
         {
-            try { return (await api.Servers(ct)).ToList(); } catch (Exception x) { if (IsTimeout(x)) throw new InvalidOperationException(L.T("Hesap zamanı doldu. Lütfen YENİ KOD al düğmesiyle devam edin.")); throw new InvalidOperationException(ErrorText(x)); }
+            List<Server> servers;
+            try { servers = (await api.Servers(ct)).ToList(); } catch (Exception x) { if (IsTimeout(x)) throw new InvalidOperationException(L.T("Hesap zamanı doldu. Lütfen YENİ KOD al düğmesiyle devam edin.")); throw new InvalidOperationException(Ui.ErrorMessage(x)); }
+            // Kept for the login page, which falls back on the last list when the panel does not answer.
+            store.Value.Servers = servers;
+            try { store.Save(); } catch { }
+            return servers;
         }
+        static bool IsTimeout(Exception x) { return x is TimeoutException || x is TaskCanceledException; }
         string AccountKey(string user) { return "account:" + (user ?? "").Trim().ToLowerInvariant(); }
         string WatchKey() { return AccountKey(string.IsNullOrWhiteSpace(api.User) ? store.Value.SelectedLogin : api.User); }
         WatchHistory CurrentWatchHistory()
@@ -192,6 +198,9 @@ namespace LanleTra
         {
             return store.Value.Logins.Values.FirstOrDefault(x => x != null && string.Equals((x.User ?? "").Trim(), (user ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
         }
+        bool IsSelectedAccount(Login x) { return x != null && AccountKey(x.User) == store.Value.SelectedLogin; }
+        bool UsesSelectedServer(Login x) { return x != null && x.ServerKey == store.Value.Selected; }
+        static bool IsUsableLogin(Login x) { return x != null && !string.IsNullOrWhiteSpace(x.User) && !string.IsNullOrEmpty(x.Password); }
         void SaveLogin(Login login, string serverKey, bool remember)
         {
             var oldLogins = new Dictionary<string, Login>(store.Value.Logins); string oldSelected = store.Value.Selected, oldUser = store.Value.SelectedLogin;
@@ -219,21 +228,6 @@ namespace LanleTra
                 }); del.Width = 58; del.Margin = new Thickness(4); del.Foreground = Brushes.OrangeRed;
                 DockPanel row = new DockPanel(); DockPanel.SetDock(del, Dock.Right); row.Children.Add(del); row.Children.Add(open); target.Children.Add(row);
             }
-        }
-        async Task ShowLogin(bool force)
-        {
-            int id = Navigate(); CancellationToken ct=navigation.Token; Ui.Page(page, L.T("5K TV hesabı gerekli"), L.T("Hesap uygulamasına giriş yaptığınız bilgisayarda olmalısınız."), null);
-            Ui.Button(L.T("Yeniden dene"), async () => {
-                try
-                {
-                    var five = await FiveKClient.RefreshAsync(store, false);
-                    if (five != null && five.LoggedIn) { await ShowLogin(false); return; }
-                    SetStatus(L.T("5K TV hesabı yine bulunamadı."));
-                }
-                catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested)
-                {
-                }
-            }, page); Footer();
         }
     }
 }

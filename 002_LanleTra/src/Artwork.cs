@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 
 namespace LanleTra
 {
@@ -62,6 +64,35 @@ namespace LanleTra
             CancellationTokenSource request = null; bool complete = false;
             target.Loaded += async (s, e) => { if (complete || request != null) return; CancellationTokenSource current = new CancellationTokenSource(); request = current; try { foreach (string url in urls) { System.Windows.Media.Imaging.BitmapSource image = await shared.Load(url, current.Token); if (current.IsCancellationRequested) return; if (image != null) { target.Source = image; complete = true; break; } } } catch (OperationCanceledException) { } catch { } finally { if (ReferenceEquals(request, current)) request = null; current.Dispose(); } };
             target.Unloaded += (s, e) => { CancellationTokenSource active = request; request = null; if (active != null) active.Cancel(); };
+        }
+    }
+
+    /// <summary>
+    /// Posters by address: a copy kept as a file in the folder is read first, and one fetched
+    /// through FeaturedArtwork is written there for the next time.
+    /// </summary>
+    public sealed class ArtworkLoader
+    {
+        private readonly string folder;
+        private readonly FeaturedArtwork remote = new FeaturedArtwork();
+
+        public ArtworkLoader(string folder) { this.folder = folder; }
+
+        public async System.Threading.Tasks.Task<BitmapSource> Load(string url, CancellationToken token)
+        {
+            string file;
+            using (SHA1 sha = SHA1.Create()) file = Path.Combine(folder, BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(url))).Replace("-", "") + ".png");
+            if (File.Exists(file)) try { return Ui.Bitmap(file); } catch { }
+            BitmapSource image = await remote.Load(url, token);
+            if (image != null)
+                try
+                {
+                    Directory.CreateDirectory(folder);
+                    var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(image));
+                    using (FileStream output = File.Create(file)) encoder.Save(output);
+                }
+                catch { }
+            return image;
         }
     }
 }

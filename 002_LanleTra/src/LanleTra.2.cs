@@ -108,6 +108,11 @@ namespace LanleTra
             System.Globalization.CultureInfo.GetCultureInfo(Code == "de" ? "de-DE" : "tr-TR");
         public static void Set(string value) => code = value == "de" ? "de" : "tr";
         public static string T(string text) => Code == "de" && text != null && German.TryGetValue(text, out string value) ? value : text;
+        /// <summary>
+        /// A message that comes in one language only is shown in the chosen one where the dictionary
+        /// holds it.
+        /// </summary>
+        public static void ApplyEnglishOnly(ref string text) => text = T(text);
     }
     public class Track { public int Id; public string Name; public override string ToString() => Name; }
 }

@@ -182,6 +182,14 @@ namespace LanleTra
             HashSet<string> ids = new HashSet<string>(catalog.Categories.Where(c => Matches(c.Name, group)).Select(c => c.Id));
             return catalog.Items.Where(m => m.Kind == "live" && (ids.Contains(m.Category ?? "") || Matches(m.Name, group))).ToList();
         }
+
+        /// <summary>
+        /// The shortcut groups' titles as the home page shows them.
+        /// </summary>
+        public static string SectionName(string group)
+        {
+            return L.T(group == "sports" ? "Spor" : group == "documentary" ? "Belgesel" : group == "kids" ? "Çocuk" : "Tüm canlı kanallar");
+        }
     }
 
     public static class RuntimeFiles

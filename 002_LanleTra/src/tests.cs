@@ -96,7 +96,7 @@ namespace LanleTra
             Check(true, "Provider account authentication", lines);
             foreach (var type in new[] { "live", "vod", "series" })
             {
-                var catalog = await api.Load(type);
+                var catalog = await api.LoadItems(type);
                 Check(catalog.Items.Count >= 2 && catalog.Categories.Count >= 1, type + " catalog parsed", lines);
                 Check(api.Stream(catalog.Items[0], "ts").Contains("test%26%2B%2F%C5%9F"), type + " playback credentials escaped", lines);
                 if (type == "series")

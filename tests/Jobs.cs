@@ -23,22 +23,18 @@ public sealed class PanelFixture : IDisposable
     public void Dispose() { Panel.Dispose(); }
 }
 
-public class Jobs : IClassFixture<PanelFixture>
+public class Jobs : IClassFixture<PanelFixture>, IDisposable
 {
     readonly StubPanel panel;
+    readonly string folder = Path.Combine(Path.GetTempPath(), "lanletra-" + Guid.NewGuid().ToString("N"));
     public Jobs(PanelFixture fixture) { panel = fixture.Panel; }
-
-    internal static string NewFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "lanletra-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
+    public void Dispose() { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
     [Fact]
     public void SelfTestPassesAgainstTheStubPanel()
     {
-        string report = Path.Combine(NewFolder(), "self-test.txt");
+        Directory.CreateDirectory(folder);
+        string report = Path.Combine(folder, "self-test.txt");
         Assert.Equal(0, LanleTra.Tests.Run(new[] { "--self-test", report, panel.PanelUrl }));
         var lines = File.ReadAllLines(report);
         Assert.Contains("PASS Program guide decoded", lines);
@@ -56,6 +52,21 @@ public class Jobs : IClassFixture<PanelFixture>
         }
     }
 
+    [Fact]
+    public async Task PanelAndProviderErrorsAreReported()
+    {
+        using (var api = new Api(panel.Prefix + "missing"))
+        {
+            var panelError = await Assert.ThrowsAsync<InvalidOperationException>(() => api.Servers(CancellationToken.None));
+            Assert.Equal("Panel yanıt vermedi (HTTP 404).", panelError.Message);
+            var expired = await Assert.ThrowsAsync<InvalidOperationException>(() => api.Connect(new Server { Url = panel.Prefix + "player_api.php" }, new Login { User = "eski", Password = "eski" }));
+            Assert.Equal("Yayın hesabı aktif değil: Expired", expired.Message);
+            var providerError = await Assert.ThrowsAsync<ProviderHttpException>(() => api.Connect(new Server { Url = panel.Prefix + "elsewhere/player_api.php" }, new Login { User = "demo", Password = "test&+/ş" }));
+            Assert.Equal(404, providerError.StatusCode);
+            Assert.Equal("Sunucu adresi geçersiz.", (await Assert.ThrowsAsync<InvalidOperationException>(() => api.Connect(new Server { Url = "panel.test" }, new Login()))).Message);
+        }
+    }
+
     static int Verify(string folder)
     {
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MeMo-TV-Kurulum.exe") + "\" --verify \"" + folder + "\"") { UseShellExecute = false, RedirectStandardError = true };
@@ -65,7 +76,7 @@ public class Jobs : IClassFixture<PanelFixture>
     [Fact]
     public void InstallerVerifyExtractsTheAppIntoAnEmptyFolderOnly()
     {
-        string empty = Path.Combine(NewFolder(), "app");
+        string empty = Path.Combine(folder, "app");
         Assert.Equal(0, Verify(empty));
         Assert.True(File.Exists(Path.Combine(empty, "LanleTra.exe")));
         Assert.True(File.Exists(Path.Combine(empty, "Assets", "home_logo.png")));

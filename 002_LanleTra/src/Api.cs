@@ -64,7 +64,7 @@ namespace LanleTra
         public static List<Category> ParseCategories(object data)
         {
             return Json.Rows(data, "categories", "data").Select(row => new Category { Id = Json.Str(row, "category_id"), Name = Json.Str(row, "category_name") })
-                .Where(x => x.Id.Length != 0).Select(x => { if (string.IsNullOrWhiteSpace(x.Name)) x.Name = L.T("Kategori ") + x.Id; return x; }).ToList();
+                .Where(x => x.Id.Length != 0).Select(x => string.IsNullOrWhiteSpace(x.Name) ? new Category { Id = x.Id, Name = L.T("Kategori ") + x.Id } : x).ToList();
         }
 
         /// <summary>

@@ -16,9 +16,13 @@ public sealed class PanelFixture : IDisposable
     public readonly StubPanel Panel;
     public PanelFixture()
     {
+        Panel = new StubPanel(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+    }
+    public static int FreePort()
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-        Panel = new StubPanel(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+        return port;
     }
     public void Dispose() { Panel.Dispose(); }
 }
@@ -64,6 +68,38 @@ public class Jobs : IClassFixture<PanelFixture>, IDisposable
             var providerError = await Assert.ThrowsAsync<ProviderHttpException>(() => api.Connect(new Server { Url = panel.Prefix + "elsewhere/player_api.php" }, new Login { User = "demo", Password = "test&+/ş" }));
             Assert.Equal(404, providerError.StatusCode);
             Assert.Equal("Sunucu adresi geçersiz.", (await Assert.ThrowsAsync<InvalidOperationException>(() => api.Connect(new Server { Url = "panel.test" }, new Login()))).Message);
+        }
+    }
+
+    [Fact]
+    public async Task CategoryNamesAreAskedForAgainAfterAFailedRequest()
+    {
+        // A provider whose first category answer is a server error, as a passing outage gives.
+        string prefix = "http://127.0.0.1:" + PanelFixture.FreePort() + "/";
+        int categoryRequests = 0;
+        using (var provider = new HttpListener())
+        using (var api = new Api(panel.PanelUrl))
+        using (var session = new CatalogSession(api))
+        {
+            provider.Prefixes.Add(prefix); provider.Start();
+            var serving = Task.Run(async () =>
+            {
+                while (provider.IsListening)
+                {
+                    var context = await provider.GetContextAsync();
+                    string action = context.Request.QueryString["action"] ?? "";
+                    string body = action == "" ? "{\"user_info\":{\"auth\":1,\"status\":\"Active\"}}" : action == "get_live_streams" ? "[{\"stream_id\":7,\"name\":\"Kanal\",\"category_id\":\"2\"}]"
+                        : ++categoryRequests == 1 ? null : "[{\"category_id\":\"2\",\"category_name\":\"Spor\"}]";
+                    context.Response.StatusCode = body == null ? 503 : 200;
+                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body ?? "");
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+            await api.Connect(new Server { Url = prefix + "player_api.php" }, new Login { User = "demo", Password = "demo" });
+            Assert.Equal(503, (await Assert.ThrowsAsync<ProviderHttpException>(() => session.CategoryNames("live", CancellationToken.None))).StatusCode);
+            Assert.Equal("Spor", (await session.CategoryNames("live", CancellationToken.None)).Single().Name);
+            Assert.Equal(2, categoryRequests);
         }
     }
 

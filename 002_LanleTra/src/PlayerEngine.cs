@@ -293,7 +293,11 @@ namespace LanleTra
         public Task<List<Category>> CategoryNames(string kind, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
-            return Wait(Get(kind).Categories, token);
+            Entry entry = Get(kind);
+            // A failed request is not kept: the next call asks the provider again.
+            lock (gate)
+                if (entry.Categories.IsFaulted) { entry.Categories = FetchCategories(kind, entry); Observe(entry.Categories); }
+            return Wait(entry.Categories, token);
         }
         private static void Observe(Task task)
         {

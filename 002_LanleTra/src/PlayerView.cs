@@ -324,7 +324,7 @@ public class PlayerView : UserControl, IDisposable
     {
         if (disposed) return;
         disposed = true;
-        if (engine != null && checkpoint != null && engine.Time > 0)
+        if (engine != null && checkpoint != null && engine.Time > 0 && !(completionReset && engine.State == 6))
             checkpoint(engine.Time, engine.Length);
         infoPopup.IsOpen = false;
         owner.Deactivated -= RepositionInfo;

@@ -57,6 +57,7 @@ namespace LanleTra
             {
                 try { var five = await FiveKClient.RefreshAsync(store, false); if (five != null && five.LoggedIn) await ShowLogin(false); else ApplyHeaderLanguage(); }
                 catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { ApplyHeaderLanguage(); }
+                catch (Exception x) { ApplyHeaderLanguage(); Ui.Error(window, x.Message); }
             });
             headerLanguage.Name = "HeaderLanguageSelector"; headerLanguage.Width = 84; headerLanguage.MinWidth = 84; headerLanguage.Margin = new Thickness(3,0,3,0); headerLanguage.Padding = new Thickness(4,6,4,6); headerLanguage.Visibility = Visibility.Collapsed; ((ContentControl)w.FindName("HeaderLanguageHost")).Content = headerLanguage; ApplyHeaderLanguage();
             ((Grid)w.FindName("Shell")).Background = new ImageBrush(Ui.Bitmap(Ui.Asset("background1.png"), 0)) { Stretch = Stretch.UniformToFill };

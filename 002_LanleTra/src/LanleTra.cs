@@ -226,7 +226,7 @@ namespace LanleTra {
             core = libvlc_new(args.Count, args.ToArray());
             if (core == IntPtr.Zero) throw new InvalidOperationException(L.T("Video motoru başlatılamadı."));
             player = libvlc_media_player_new(core);
-            if (player == IntPtr.Zero) throw new InvalidOperationException(L.T("Oynatıcı başlatılamadı."));
+            if (player == IntPtr.Zero) { libvlc_release(core); core = IntPtr.Zero; throw new InvalidOperationException(L.T("Oynatıcı başlatılamadı.")); }
             // The log hook is set only after both handles exist, because it needs the core.
             EnableConnectionDiagnostics();
             // Without a window handle libvlc picks its own output, so embedding depends on a

@@ -82,7 +82,7 @@ public class Jobs : IClassFixture<PanelFixture>, IDisposable
         using (var session = new CatalogSession(api))
         {
             provider.Prefixes.Add(prefix); provider.Start();
-            var serving = Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 while (provider.IsListening)
                 {

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Keys = System.Windows.Forms.Keys;
 
 namespace LanleTra
 {
@@ -119,10 +120,10 @@ public class PlayerView : UserControl, IDisposable
         videoHost.Child = screen;
         root.Children.Add(videoHost);
         screen.DoubleClick += (s, e) => Fullscreen();
-        screen.KeyDown += (s, e) => { Activity(); int k = (int)e.KeyCode;
-            if (k == 32 || k == 27 || k == 70 || k == 73 || k == 37 || k == 39) { Handle(k); e.Handled = e.SuppressKeyPress = true; } };
+        screen.KeyDown += (s, e) => { Activity(); Keys k = e.KeyCode;
+            if (k == Keys.Space || k == Keys.Escape || k == Keys.F || k == Keys.I || k == Keys.Left || k == Keys.Right) { Handle(k); e.Handled = e.SuppressKeyPress = true; } };
         keys = (s, e) => { Activity(); if (e.OriginalSource is ComboBox || e.OriginalSource is Slider || e.OriginalSource is TextBox) return;
-            int k = KeyInterop.VirtualKeyFromKey(e.Key); if (k == 32 || k == 27 || k == 70 || k == 73 || k == 37 || k == 39) { Handle(k); e.Handled = true; } };
+            Keys k = (Keys)KeyInterop.VirtualKeyFromKey(e.Key); if (k == Keys.Space || k == Keys.Escape || k == Keys.F || k == Keys.I || k == Keys.Left || k == Keys.Right) { Handle(k); e.Handled = true; } };
 
         var infoPanelContent = new StackPanel();
         infoPanelContent.Children.Add(Ui.Text(L.T("YAYIN BİLGİSİ"), 13, Ui.Gold));
@@ -348,19 +349,19 @@ public class PlayerView : UserControl, IDisposable
         }
         else videoHost.Dispose();
     }
-    private void Handle(int key)
+    private void Handle(Keys key)
     {
         if (disposed) return;
-        if (key == 27) { if (full) Fullscreen();
+        if (key == Keys.Escape) { if (full) Fullscreen();
             else if (owner.WindowState == WindowState.Maximized) owner.WindowState = WindowState.Normal;
             else goBack(); return; }
-        if (key == 70) { Fullscreen(); return; }
-        if (key == 73) { ToggleInfo(); return; }
+        if (key == Keys.F) { Fullscreen(); return; }
+        if (key == Keys.I) { ToggleInfo(); return; }
         // Keys can arrive before the engine exists.
         if (engine == null) return;
-        if (key == 32) engine.Pause();
-        if (key == 37) engine.Seek(engine.Time - 10000);
-        if (key == 39) engine.Seek(engine.Time + 10000);
+        if (key == Keys.Space) engine.Pause();
+        if (key == Keys.Left) engine.Seek(engine.Time - 10000);
+        if (key == Keys.Right) engine.Seek(engine.Time + 10000);
     }
 }
 }

@@ -55,7 +55,7 @@ namespace LanleTra
             store = new Store(dir); L.Set(store.Value.Language);
             this.headerLanguage = LanguageSelector(async () =>
             {
-                try { var five = await FiveKClient.RefreshAsync(store, false); if (five != null && five.LoggedIn) await ShowLogin(false); else ApplyHeaderLanguage(); }
+                try { var account = await FiveKClient.RefreshAsync(store, false); if (account != null && account.LoggedIn) await ShowLogin(false); else ApplyHeaderLanguage(); }
                 catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { ApplyHeaderLanguage(); }
                 catch (Exception x) { ApplyHeaderLanguage(); Ui.Error(window, x.Message); }
             });
@@ -64,8 +64,8 @@ namespace LanleTra
             ((Image)w.FindName("Logo")).Source = Ui.Bitmap(Ui.Asset("home_logo.png"), 0);
             try { window.Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanleTra.ico"))); } catch { }
             ((Button)w.FindName("HomeButton")).Click += (s, e) => ShowHome();
-            ((Button)w.FindName("ServerButton")).Click += async (s, e) => { try { var five = await FiveKClient.RefreshAsync(store, false); if (five != null && five.LoggedIn) await ShowLogin(false); } catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { } catch (Exception x) { Ui.Error(window, x.Message); } };
-            ((Button)w.FindName("RefreshButton")).Click += async (s, e) => { try { var five = await FiveKClient.RefreshAsync(store, false); if (five != null && five.LoggedIn) await RefreshAll(); } catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { } catch (Exception x) { Ui.Error(window, L.T("Yenileme olmadı: ") + x.Message); } };
+            ((Button)w.FindName("ServerButton")).Click += async (s, e) => { try { var account = await FiveKClient.RefreshAsync(store, false); if (account != null && account.LoggedIn) await ShowLogin(false); } catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { } catch (Exception x) { Ui.Error(window, x.Message); } };
+            ((Button)w.FindName("RefreshButton")).Click += async (s, e) => { try { var account = await FiveKClient.RefreshAsync(store, false); if (account != null && account.LoggedIn) await RefreshAll(); } catch (OperationCanceledException x) when (x.CancellationToken.IsCancellationRequested) { } catch (Exception x) { Ui.Error(window, L.T("Yenileme olmadı: ") + x.Message); } };
             ((Button)w.FindName("SettingsButton")).Click += (s, e) => Settings();
             ((Button)w.FindName("LogoutButton")).Click += async (s, e) => await Logout();
             ((Button)w.FindName("BackButton")).Click += (s, e) => Back();

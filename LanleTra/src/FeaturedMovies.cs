@@ -44,13 +44,13 @@ namespace LanleTra {
             if (immersive) { BackdropLayer = new Grid { Name = "HomeMovieBackground", ClipToBounds = true, IsHitTestVisible = false, Background = new SolidColorBrush(Color.FromRgb(5,15,28)) }; bg = BackdropLayer; }
             scene.SizeChanged += (s,e) => { if (scene.ActualWidth > 0 && scene.ActualHeight > 0) { if (!immersive) scene.Clip = new RectangleGeometry(new Rect(0,0,scene.ActualWidth,scene.ActualHeight),17,17); double next = immersive ? Math.Max(330, Math.Min(460, scene.ActualWidth * 0.22)) : Math.Max(360, Math.Min(620, scene.ActualWidth * 0.28)); if (Math.Abs(Height - next) > .5) Height = next; if (backdrop!=null && !immersive) backdrop.Width = scene.ActualWidth * .65; } };
             backdrop = new Image { Name = "MovieHeroBackdrop", Stretch = immersive ? Stretch.UniformToFill : Stretch.Uniform, HorizontalAlignment = immersive ? HorizontalAlignment.Stretch : HorizontalAlignment.Right, VerticalAlignment = immersive ? VerticalAlignment.Stretch : VerticalAlignment.Center }; bg.Children.Add(backdrop);
-            var g1 = new LinearGradientBrush { StartPoint = new Point(0,.5), EndPoint = new Point(1,.5) };
-            g1.GradientStops.Add(new GradientStop(Color.FromArgb(250,5,15,28),0)); g1.GradientStops.Add(new GradientStop(Color.FromArgb(232,5,15,28),.28));
-            g1.GradientStops.Add(new GradientStop(Color.FromArgb(70,5,15,28),.48)); g1.GradientStops.Add(new GradientStop(Color.FromArgb(0,5,15,28),.65));
-            bg.Children.Add(new Border { Background = g1, IsHitTestVisible = false });
-            var g2 = new LinearGradientBrush { StartPoint = new Point(0,0), EndPoint = new Point(0,1) };
-            g2.GradientStops.Add(new GradientStop(Color.FromArgb(0,5,15,28), immersive ? .38 : .72)); g2.GradientStops.Add(new GradientStop(Color.FromArgb(235,5,15,28),1));
-            bg.Children.Add(new Border { Background = g2, IsHitTestVisible = false });
+            var left = new LinearGradientBrush { StartPoint = new Point(0,.5), EndPoint = new Point(1,.5) };
+            left.GradientStops.Add(new GradientStop(Color.FromArgb(250,5,15,28),0)); left.GradientStops.Add(new GradientStop(Color.FromArgb(232,5,15,28),.28));
+            left.GradientStops.Add(new GradientStop(Color.FromArgb(70,5,15,28),.48)); left.GradientStops.Add(new GradientStop(Color.FromArgb(0,5,15,28),.65));
+            bg.Children.Add(new Border { Background = left, IsHitTestVisible = false });
+            var bottom = new LinearGradientBrush { StartPoint = new Point(0,0), EndPoint = new Point(0,1) };
+            bottom.GradientStops.Add(new GradientStop(Color.FromArgb(0,5,15,28), immersive ? .38 : .72)); bottom.GradientStops.Add(new GradientStop(Color.FromArgb(235,5,15,28),1));
+            bg.Children.Add(new Border { Background = bottom, IsHitTestVisible = false });
             if (immersive) { var top = new LinearGradientBrush { StartPoint = new Point(0,0), EndPoint = new Point(0,1) }; top.GradientStops.Add(new GradientStop(Color.FromArgb(180,5,15,28),0)); top.GradientStops.Add(new GradientStop(Color.FromArgb(0,5,15,28),.22)); bg.Children.Add(new Border { Background = top, IsHitTestVisible = false }); }
             var body = new StackPanel { Margin = new Thickness(30,22,30,60), HorizontalAlignment = HorizontalAlignment.Left,
  VerticalAlignment = VerticalAlignment.Center, MaxWidth = 550 };

@@ -310,11 +310,9 @@ namespace LanleTra
         private static async Task<T> Wait<T>(Task<T> task, CancellationToken token)
         {
             TaskCompletionSource<bool> cancelled = new TaskCompletionSource<bool>();
-            Action wake = null;
             if (token.CanBeCanceled)
             {
-                wake = () => cancelled.TrySetResult(true);
-                using (token.Register(wake))
+                using (token.Register(() => cancelled.TrySetResult(true)))
                 {
                     Task first = await Task.WhenAny(task, cancelled.Task).ConfigureAwait(false);
                     if (!ReferenceEquals(first, task)) throw new OperationCanceledException(token);

@@ -62,7 +62,7 @@ namespace LanleTra
             string[] urls = new[] { media.Image }.Concat(media.ImageAlternatives ?? new string[0]).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToArray();
             if (urls.Length == 0) return;
             CancellationTokenSource request = null; bool complete = false;
-            target.Loaded += async (s, e) => { if (complete || request != null) return; CancellationTokenSource current = new CancellationTokenSource(); request = current; try { foreach (string url in urls) { System.Windows.Media.Imaging.BitmapSource image = await shared.Load(url, current.Token); if (current.IsCancellationRequested) return; if (image != null) { target.Source = image; complete = true; break; } } } catch (OperationCanceledException) { } catch { } finally { if (ReferenceEquals(request, current)) request = null; current.Dispose(); } };
+            target.Loaded += async (s, e) => { if (complete || request != null) return; CancellationTokenSource current = new CancellationTokenSource(); request = current; try { foreach (string url in urls) { BitmapSource image = await shared.Load(url, current.Token); if (current.IsCancellationRequested) return; if (image != null) { target.Source = image; complete = true; break; } } } catch (OperationCanceledException) { } catch { } finally { if (ReferenceEquals(request, current)) request = null; current.Dispose(); } };
             target.Unloaded += (s, e) => { CancellationTokenSource active = request; request = null; if (active != null) active.Cancel(); };
         }
     }

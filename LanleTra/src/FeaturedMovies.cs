@@ -58,12 +58,12 @@ namespace LanleTra {
             body.Children.Add(new TextBlock { Text = L.T("SİNEMA VİTRİNİ"), Foreground = Ui.Cyan, FontSize = 12,
  FontWeight = FontWeights.SemiBold, Margin = new Thickness(0,0,0,12) });
             title = new TextBlock { Name = "MovieHeroTitle", Text = L.T("Filmleriniz burada"), FontSize = 34,
- FontWeight = FontWeights.Bold, Foreground = Brushes.White, TextWrapping = System.Windows.TextWrapping.Wrap,
- TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, MaxHeight = 90 }; body.Children.Add(title);
+ FontWeight = FontWeights.Bold, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap,
+ TextTrimming = TextTrimming.CharacterEllipsis, MaxHeight = 90 }; body.Children.Add(title);
             meta = new TextBlock { Foreground = Ui.Gold, FontSize = 14, Margin = new Thickness(0,8,0,9),
- TextTrimming = System.Windows.TextTrimming.CharacterEllipsis }; body.Children.Add(meta);
+ TextTrimming = TextTrimming.CharacterEllipsis }; body.Children.Add(meta);
             plot = new TextBlock { Foreground = new SolidColorBrush(Color.FromRgb(208,221,233)), FontSize = 14,
- TextWrapping = System.Windows.TextWrapping.Wrap, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis,
+ TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis,
  MaxHeight = 60, Margin = new Thickness(0,0,0,12) }; body.Children.Add(plot);
             var actions = new WrapPanel(); body.Children.Add(actions);
             watch = Ui.Button(L.T("▶ Hemen izle"), delegate { if (Selected!=null) play(Selected); });

@@ -115,7 +115,7 @@ namespace LanleTra
             // Changing the language re-renders this page; preserve in-progress edits.
             ComboBox format=new ComboBox { ItemsSource=new[]{"ts","m3u8"}, SelectedItem=draftFormat??store.Value.Format };
             Slider volume=new Slider { Minimum=0,Maximum=100,Value=draftVolume??store.Value.Volume,Margin=new Thickness(0,8,0,20) };
-            CheckBox fastLive=new CheckBox { Name="FastLiveCheck", Content=L.T("Kanalları hızlı aç"), IsChecked=draftFastLive??store.Value.FastLive, Foreground=System.Windows.Media.Brushes.White, FontSize=17, Margin=new Thickness(0,12,0,4) };
+            CheckBox fastLive=new CheckBox { Name="FastLiveCheck", Content=L.T("Kanalları hızlı aç"), IsChecked=draftFastLive??store.Value.FastLive, Foreground=Brushes.White, FontSize=17, Margin=new Thickness(0,12,0,4) };
             controls.Children.Add(Ui.Text(L.T("Dil"),17));
             controls.Children.Add(LanguageSelector(()=>Settings((string)format.SelectedItem,(int)volume.Value,fastLive.IsChecked==true)));
             controls.Children.Add(Ui.Text(L.T("Canlı yayın formatı"),17)); controls.Children.Add(format);

@@ -53,7 +53,7 @@ public class PlayerView : UserControl, IDisposable
         this.owner = owner; this.goBack = goBack; this.resize = resize; this.checkpoint = checkpoint;
         resumePosition = Math.Max(0, resumeAt);
         isLive = changeChannel != null;
-        Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(5,13,25));
+        Background = new SolidColorBrush(Color.FromRgb(5,13,25));
         Foreground = Brushes.White; url = stream; store = settings;
 
         var root = new DockPanel(); Content = root;
@@ -129,7 +129,7 @@ public class PlayerView : UserControl, IDisposable
         infoPanelContent.Children.Add(Ui.Text(L.T("YAYIN BİLGİSİ"), 13, Ui.Gold));
         infoText = new TextBlock { Foreground = Ui.Cyan, FontSize = 12, TextWrapping = TextWrapping.Wrap };
         infoPanelContent.Children.Add(infoText);
-        infoPanel = new Border { Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(230,5,16,29)),
+        infoPanel = new Border { Background = new SolidColorBrush(Color.FromArgb(230,5,16,29)),
             BorderBrush = Ui.Cyan, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
             Padding = new Thickness(12), Child = infoPanelContent };
         infoPopup = new System.Windows.Controls.Primitives.Popup { PlacementTarget = videoHost,

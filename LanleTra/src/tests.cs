@@ -27,7 +27,7 @@ namespace LanleTra
                 Check(invalidRejected, "Invalid panel envelope rejected", lines);
                 Check(Api.BaseUrl("https://example.com:8443/base/get.php?username=u&password=p/") == "https://example.com:8443/base", "Provider base URL preserves port and prefix", lines);
                 var categories = Api.ParseCategories(Json.New().DeserializeObject("{\"categories\":{\"4\":{\"category_id\":\"15\",\"category_name\":\"Canlı kanallar\"}}}"));
-                Check(System.Linq.Enumerable.Single(categories).Name == "Canlı kanallar", "Object-form category response", lines);
+                Check(categories.Single().Name == "Canlı kanallar", "Object-form category response", lines);
                 var flatSeries = Api.ParseSeries(Json.New().DeserializeObject("{\"data\":{\"episodes\":[{\"id\":\"11\",\"season\":1,\"episode_num\":1},{\"id\":\"21\",\"season\":2,\"episode_num\":1}]}}"), "");
                 Check(flatSeries.Seasons.Count == 2, "Flat episodes grouped into seasons", lines);
                 var nestedSeries = Api.ParseSeries(Json.New().DeserializeObject("{\"episodes\":[[{\"id\":\"11\",\"episode_num\":1}],[{\"id\":\"21\",\"episode_num\":1}]]}"), "");

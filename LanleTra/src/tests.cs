@@ -20,8 +20,8 @@ namespace LanleTra
             {
                 var apiText = "{\"name\":\"Global • Türkçe İı Şş & +\"}";
                 Check(Api.Decode(Api.Encode(apiText)) == apiText, "Panel codec Unicode", lines);
-                string random = Convert.ToBase64String(Encoding.UTF8.GetBytes(apiText));
-                Check(Api.Decode(random.Insert(5, "XYZ") + "fd") == apiText, "Panel randomized envelope", lines);
+                string base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(apiText));
+                Check(Api.Decode(base64.Insert(5, "XYZ") + "fd") == apiText, "Panel randomized envelope", lines);
                 bool invalidRejected = false;
                 try { Api.Decode("xx?"); } catch { invalidRejected = true; }
                 Check(invalidRejected, "Invalid panel envelope rejected", lines);
